@@ -33,8 +33,8 @@ namespace VSSHelperWrapper {
     private IVssWrapper helper = null;
 
 		/// <summary>
-		/// Keyed by original mount point and holding the snapshot volume name; GetVssVoume looks it
-		/// up by the upper-cased mount point, so keys must be added in upper case to be found.
+		/// Keyed by the upper-cased original mount point, as GetVssVoume looks it up, and holding the
+		/// snapshot volume name.
 		/// </summary>
 		private Hashtable volumes;
 
@@ -256,7 +256,7 @@ namespace VSSHelperWrapper {
 					helper.GetCurrentVolume(ref mountpoint, ref vssVolumeName);
 					// Hashtable.Add throws on a duplicate mount point, so loading twice into the
 					// same client fails and is rethrown as a mapping error.
-					volumes.Add(mountpoint, vssVolumeName);
+					volumes.Add(mountpoint.ToUpper(), vssVolumeName);
           MapVssVolumeToDrive(vssVolumeName);
 				}
 			} catch (Exception ex) {
