@@ -91,7 +91,6 @@ namespace BackupAgent.VSSXP
                     return VSS_E_BAD_STATE;
                 added.Clear();
                 created = null;
-                current = -1;
                 if (building == this)
                     building = null;
                 return 0;
