@@ -22,7 +22,7 @@ namespace BackupAgent.VSSXP
         private readonly List<string> added = new List<string>();
         private List<string[]> created;
         private int current = -1;
-        private readonly Dictionary<int, string> copies = new Dictionary<int, string>();
+        private readonly HashSet<int> copies = new HashSet<int>();
         private int nextIndex;
 
         private static string NewShadowCopy()
@@ -105,7 +105,7 @@ namespace BackupAgent.VSSXP
                     return unchecked((int)VSS_E_OBJECT_NOT_FOUND);
                 index = nextIndex++;
                 vssVolume = NewShadowCopy();
-                copies.Add(index, vssVolume);
+                copies.Add(index);
                 return 0;
             }
         }
