@@ -74,6 +74,8 @@ namespace Tests
             {
                 Exception e = Assert.Throws<Exception>(() => client.CreateVssVolume(new ArrayList { Path.Combine(first, "missing") }));
                 Assert.Equal("VSS_E_OBJECT_NOT_FOUND", e.Message);
+                e = Assert.Throws<Exception>(() => client.CreateVssVolume(new ArrayList { Path.Combine(first, "missing"), first }));
+                Assert.Equal("VSS_E_OBJECT_NOT_FOUND", e.Message);
             });
         }
 

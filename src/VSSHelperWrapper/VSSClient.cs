@@ -161,14 +161,14 @@ namespace VSSHelperWrapper {
         while (counter < maxCounter) {
           foreach (string volume in requestedVolumes) {
             hResult = helper.AddVolume(volume);
-            // Stops adding volumes at the first retryable error; the set is then rebuilt from
-            // scratch on a new helper.
-            if (IsHereErrors(hResult)) {
+            // Stops adding volumes at the first error; after a retryable one the set is rebuilt
+            // from scratch on a new helper.
+            if (hResult != 0) {
               break;
             }
           }
 
-          // Creation is attempted only when the last AddVolume returned 0, so a non-retryable
+          // Creation is attempted only when every AddVolume returned 0, so a non-retryable
           // error from AddVolume skips creation and falls through to the throw below.
           if (hResult == 0) {
             hResult = helper.CreateVssVolume();

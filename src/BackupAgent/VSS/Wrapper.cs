@@ -30,8 +30,8 @@ namespace BackupAgent.VSS
         #region Properties
 
         /// <summary>
-        /// Picks the helper by OS: any minor version 1 with major version 5 or above selects the XP
-        /// helper, and everything else selects the 2003 one. The setter does nothing.
+        /// Picks the helper by OS: 5.1 (XP) selects the XP helper, and everything else selects the
+        /// 2003 one. The setter does nothing.
         /// </summary>
         private bool Enabled2003
         {
@@ -40,7 +40,7 @@ namespace BackupAgent.VSS
                 int MajorVersion = Environment.OSVersion.Version.Major;
                 int MinorVersion = Environment.OSVersion.Version.Minor;
 
-                if (MajorVersion >= 5 && MinorVersion == 1)
+                if (MajorVersion == 5 && MinorVersion == 1)
                     return false;
                 else
                     return true;
