@@ -148,7 +148,7 @@ namespace VSSHelperWrapper {
 		/// volumes were loaded and mapped; any other error is thrown.
 		/// </summary>
 		public bool CreateVssVolume(ArrayList requestedVolumes) {
-			DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { requestedVolumes }, string.Empty);
+			DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { requestedVolumes }, string.Empty);
 
 			bool hasErrors = false;
 			ulong hResult = 0;
@@ -205,11 +205,11 @@ namespace VSSHelperWrapper {
         // nothing is thrown; false is returned.
         errorMsg = CheckError(hResult);
         if (errorMsg != string.Empty) {
-          DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { requestedVolumes }, string.Format("VSS_ERROR: {0}", errorMsg));
+          DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { requestedVolumes }, string.Format("VSS_ERROR: {0}", errorMsg));
           throw new Exception(errorMsg);
         }
       } catch (System.Exception ex) {
-        DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { requestedVolumes }, string.Format("VSS_ERROR: {0}", errorMsg), ex.Message, ex.StackTrace);
+        DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { requestedVolumes }, string.Format("VSS_ERROR: {0}", errorMsg), ex.Message, ex.StackTrace);
         // The message thrown here is the VSS error text, which is empty when the failure came from
         // something other than an hResult.
         throw new Exception(errorMsg, ex);
@@ -230,11 +230,11 @@ namespace VSSHelperWrapper {
       }
 
       if (EnabledEnhancedVss) {
-        DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, "Windows Enhanced VSS");
+        DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, "Windows Enhanced VSS");
         helper = new Vss2003Wrapper();
       }
       else {
-        DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, "Windows Reduced VSS");
+        DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, "Windows Reduced VSS");
         helper = new VssXpWrapper();
       }
     }
@@ -260,7 +260,7 @@ namespace VSSHelperWrapper {
           MapVssVolumeToDrive(vssVolumeName);
 				}
 			} catch (Exception ex) {
-				DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[0], "VSS_ERROR: Mapping the drives", ex.Message, ex.StackTrace);
+				DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[0], "VSS_ERROR: Mapping the drives", ex.Message, ex.StackTrace);
 				throw new Exception("VSS_ERROR: Mapping the drives", ex);
 			}
 		}
@@ -273,7 +273,7 @@ namespace VSSHelperWrapper {
 		/// <returns></returns>
 		public static bool IsVssServiceRunning() {
 
-			DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, string.Empty);
+			DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, string.Empty);
 
 			bool running = false;
 			if (IsVssEnabled) {
@@ -326,7 +326,7 @@ namespace VSSHelperWrapper {
     /// </summary>
     /// <returns></returns>
     public static bool StopVssService(bool waitForStop) {
-      DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, string.Empty);
+      DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, string.Empty);
       bool result = false;
 
       ServiceController sc = GetVssService();
@@ -366,7 +366,7 @@ namespace VSSHelperWrapper {
         System.Threading.Thread.Sleep(100);
         counter++;
         if (counter > maxWaitTimes) {
-          DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[0], string.Format("VSS: Required status '{0}' not reached. Current status is '{1}'", requiredStatus, service.Status));
+          DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[0], string.Format("VSS: Required status '{0}' not reached. Current status is '{1}'", requiredStatus, service.Status));
           result = false;
           break;
         }
@@ -394,7 +394,7 @@ namespace VSSHelperWrapper {
     /// </summary>
     /// <returns></returns>
     public static bool StartVssService() {
-			DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, "VSS: Trying to start the VSS service");
+			DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, "VSS: Trying to start the VSS service");
 
       ServiceController sc = GetVssService();
 			bool hasStarted = false;
@@ -408,10 +408,10 @@ namespace VSSHelperWrapper {
 			}
       if (sc != null) {
         hasStarted = WaitForStatus(sc, ServiceControllerStatus.Running);
-				DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, "VSS: Start checking if the service is running");
+				DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, "VSS: Start checking if the service is running");
 		  }
 
-    	DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, string.Format("VSS: Service is now running: {0}", hasStarted));
+    	DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, string.Format("VSS: Service is now running: {0}", hasStarted));
       return hasStarted;
 		}
 		#endregion
@@ -448,7 +448,7 @@ namespace VSSHelperWrapper {
 
     #region release VSSVolume
     public bool ReleaseVssVolume(bool success) {
-			DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { success }, string.Empty);
+			DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { success }, string.Empty);
 			bool hasFineResult = false;
 			string errorMessage = String.Empty;
 
@@ -458,13 +458,13 @@ namespace VSSHelperWrapper {
 				ulong hResult = helper.ReleaseVssVolume(success);
 				errorMessage = CheckError(hResult);
 				if (errorMessage != String.Empty) {
-          DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { success }, string.Format("Thread name: {0}. VSS_ERROR: {1}", System.Threading.Thread.CurrentThread.Name, errorMessage));
+          DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { success }, string.Format("Thread name: {0}. VSS_ERROR: {1}", System.Threading.Thread.CurrentThread.Name, errorMessage));
           throw new Exception(errorMessage);
 				}
         hasFineResult = true;
 
 			} catch (Exception ex) {
-				DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { success }, string.Format("Thread name: {0}. VSS_ERROR: {1}", System.Threading.Thread.CurrentThread.Name, errorMessage), ex.Message, ex.StackTrace);
+				DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { success }, string.Format("Thread name: {0}. VSS_ERROR: {1}", System.Threading.Thread.CurrentThread.Name, errorMessage), ex.Message, ex.StackTrace);
         throw new Exception(errorMessage, ex);
 			}
 			return hasFineResult;
@@ -475,7 +475,7 @@ namespace VSSHelperWrapper {
 		/// </summary>
 		private void ReleaseVss() {
 
-			DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, String.Empty);
+			DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, String.Empty);
 
 			string errorMsg = String.Empty;
 			try {
@@ -483,17 +483,17 @@ namespace VSSHelperWrapper {
 				helper.Reset();
 				errorMsg = CheckError(hResult);
 				if (errorMsg != String.Empty) {
-					DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, string.Format("Thread name: {0}. VSS_ERROR: {1}", System.Threading.Thread.CurrentThread.Name, errorMsg));
+					DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, string.Format("Thread name: {0}. VSS_ERROR: {1}", System.Threading.Thread.CurrentThread.Name, errorMsg));
 				}
 			} catch (Exception ex) {
-				DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, string.Format("Thread name: {0}. VSS_ERROR: {1}", System.Threading.Thread.CurrentThread.Name, errorMsg), ex.Message, ex.StackTrace);
+				DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { string.Empty }, string.Format("Thread name: {0}. VSS_ERROR: {1}", System.Threading.Thread.CurrentThread.Name, errorMsg), ex.Message, ex.StackTrace);
 			}
 		}
 		#endregion
 
 		#region mapping
 		private void MapVssVolumeToDrive(string volumename) {
-      DiagnosticsService.Instance.ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { volumename }, string.Empty);
+      DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { volumename }, string.Empty);
 
 			// Scans down from Z: for the first letter with no DOS device defined; if no letter is
 			// free the scan runs below 'A' and never stops.

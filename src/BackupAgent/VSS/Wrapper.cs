@@ -57,12 +57,12 @@ namespace BackupAgent.VSS
         {
             if (Enabled2003)
             {
-                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { "Windows 2003 VSS" }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
+                DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { "Windows 2003 VSS" }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
                 helper = new BackupAgent.VssHelperWrappers.Vss2003Wrapper();
             }
             else
             {
-                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { "Windows XP VSS" }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
+                DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { "Windows XP VSS" }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
                 helper = new VssXpWrapper();
             }
 
@@ -81,7 +81,7 @@ namespace BackupAgent.VSS
         public string GetVSSFile(string file)
         {
 
-            DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { file }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
+            DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { file }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
             string volume = GetVolumeFromFile(file);
 
             // chek if this volume already has one
@@ -107,13 +107,13 @@ namespace BackupAgent.VSS
         /// <returns></returns>
         private string GetVolumeFromFile(string filename)
         {
-            DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { filename }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
+            DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { filename }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
             return Directory.GetDirectoryRoot(filename);
         }
 
         private int CreateVSSCopy(string volume)
         {
-            DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { volume }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
+            DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { volume }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
             int hResult = 0;
             int index = -1;
             string vssVolume = volume;
@@ -123,7 +123,7 @@ namespace BackupAgent.VSS
             }
             catch (Exception e)
             {
-                DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { volume }, "Thread name: " + System.Threading.Thread.CurrentThread.Name, e.Message, e.StackTrace);
+                DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { volume }, "Thread name: " + System.Threading.Thread.CurrentThread.Name, e.Message, e.StackTrace);
                 // Even on failure the volume is recorded below, mapped to its own root and the
                 // index returned, so GetVSSFile then returns a path on the live volume.
                 helper.ReleaseVSSCopy(index);
@@ -138,7 +138,7 @@ namespace BackupAgent.VSS
 
         public int Finalize(string file)
         {
-            DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[] { file }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
+            DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { file }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
             int hResult = 0;
             string volume = GetVolumeFromFile(file);
             if (volumeIndices.ContainsKey(volume))
@@ -156,7 +156,7 @@ namespace BackupAgent.VSS
         /// </summary>
         public int Finalize()
         {
-            DiagnosticsService.GetDiagnosticsService().ReportDiaganostigInformation(DiagnosticLevel.WARN, new object[0], "Thread name: " + System.Threading.Thread.CurrentThread.Name);
+            DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[0], "Thread name: " + System.Threading.Thread.CurrentThread.Name);
 
             int hResult = 0;
             // Keys are collected first because a Hashtable cannot be changed while its keys are

@@ -25,7 +25,7 @@ namespace BackupAgent.Diagnostics.Interfaces
             return instance;
         }
 
-        public void ReportDiaganostigInformation(DiagnosticLevel level, object[] args, params string[] messages)
+        public void ReportDiagnosticInformation(DiagnosticLevel level, object[] args, params string[] messages)
         {
             // Messages such as a stack trace hold line breaks; they are flattened so the report
             // stays one line.
