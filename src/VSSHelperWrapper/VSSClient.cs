@@ -70,9 +70,9 @@ namespace VSSHelperWrapper {
 			try {
 				// Keys are snapshot volume names and values are drive roots such as "Z:\"; the
 				// value is reduced to "Z:" before the mapping is removed.
-				foreach (DictionaryEntry dataRow in shadowVoulumesMap) {
-					string value = dataRow.Value.ToString();
-					string key = dataRow.Key.ToString();
+				foreach (DictionaryEntry entry in shadowVoulumesMap) {
+					string value = entry.Value.ToString();
+					string key = entry.Key.ToString();
           UnmapFolderFromDrive(value.ToUpper().Replace("\\", ""), key);
 				}
 			} finally {
@@ -144,13 +144,13 @@ namespace VSSHelperWrapper {
 		#region Public
 		/// <summary>
 		/// Adds every volume to one snapshot set and creates it, retrying up to 6 times on the
-		/// errors IsHereErrors lists. Returns true only after a snapshot was created and its
+		/// errors IsRetryableError lists. Returns true only after a snapshot was created and its
 		/// volumes were loaded and mapped; any other error is thrown.
 		/// </summary>
 		public bool CreateVssVolume(ArrayList requestedVolumes) {
 			DiagnosticsService.Instance.ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { requestedVolumes }, string.Empty);
 
-			bool hasErrors = false;
+			bool hasCreated = false;
 			ulong hResult = 0;
 			string errorMsg = string.Empty;
 
@@ -172,18 +172,18 @@ namespace VSSHelperWrapper {
           // error from AddVolume skips creation and falls through to the throw below.
           if (hResult == 0) {
             hResult = helper.CreateVssVolume();
-            if (!IsHereErrors(hResult)) {
+            if (!IsRetryableError(hResult)) {
               errorMsg = CheckError(hResult);
               if (errorMsg == string.Empty) {
                 LoadAllVolumes();
-                hasErrors = true;
+                hasCreated = true;
               }
             }
           }
 
           // Any non-retryable result, success included, ends the loop; a retryable one is cleared
           // so the attempt starts clean.
-          if (!IsHereErrors(hResult)) {
+          if (!IsRetryableError(hResult)) {
             break;
           }
           else {
@@ -215,7 +215,7 @@ namespace VSSHelperWrapper {
         throw new Exception(errorMsg, ex);
       }
 
-			return hasErrors;
+			return hasCreated;
 		}
 		#endregion
 
@@ -498,17 +498,17 @@ namespace VSSHelperWrapper {
 			// Scans down from Z: for the first letter with no DOS device defined; if no letter is
 			// free the scan runs below 'A' and never stops.
 			int counter = Convert.ToInt16('Z');
-			while (!IsMapToDrive(((char)counter) + ":")) { //Check if drive is available
+			while (!IsDriveFree(((char)counter) + ":")) { //Check if drive is available
 				counter--;
 			}
       
       //set to candidate
       if (MapVolumeToDrive(((char)counter) + ":", volumename)) {
-				string r = ((char)counter) + ":\\";
+				string driveRoot = ((char)counter) + ":\\";
 
 				// The drive is recorded only when DefineDosDevice succeeded, so Dispose removes
 				// only mappings that were made.
-				shadowVoulumesMap.Add(volumename, r);
+				shadowVoulumesMap.Add(volumename, driveRoot);
 			}
 		}
 		#endregion
@@ -520,7 +520,7 @@ namespace VSSHelperWrapper {
 		/// </summary>
 		/// <param name="hResult"></param>
 		/// <returns></returns>
-		private bool IsHereErrors(ulong hResult) {
+		private bool IsRetryableError(ulong hResult) {
 			// The listed codes count as transient: CreateVssVolume retries them on a new helper
 			// instead of failing at once.
 			bool hasErrors = false;
@@ -687,11 +687,11 @@ namespace VSSHelperWrapper {
     #region VSS 2003 wild drive mapping
     private bool MapVolumeToDrive(string driveLetter, string volumeName) {
       bool hasDone;
-      StringBuilder vssErrorCode = new StringBuilder(1024);
+      StringBuilder targetPath = new StringBuilder(1024);
       
-      QueryDosDevice(driveLetter, vssErrorCode, 1024);
+      QueryDosDevice(driveLetter, targetPath, 1024);
 
-      if (IsMapToDrive(driveLetter))
+      if (IsDriveFree(driveLetter))
       {
         hasDone = false;      
       }
@@ -703,20 +703,19 @@ namespace VSSHelperWrapper {
     }
 
     /// <summary>
-    /// A letter counts as free when QueryDosDevice returns no target for it; the method's result
-    /// means "available", not "mapped".
+    /// A letter counts as free when QueryDosDevice returns no target for it.
     /// </summary>
-    private bool IsMapToDrive(string driveLetter) {
-			bool isMapped = false;
-      StringBuilder vssErrorCode = new StringBuilder(1024);
+    private bool IsDriveFree(string driveLetter) {
+			bool isFree = false;
+      StringBuilder targetPath = new StringBuilder(1024);
 
-      QueryDosDevice(driveLetter, vssErrorCode, 1024);
+      QueryDosDevice(driveLetter, targetPath, 1024);
 
-      if (vssErrorCode.Length == 0) {
-				isMapped = true;
+      if (targetPath.Length == 0) {
+				isFree = true;
 			}
 
-			return isMapped;
+			return isFree;
     }
 
     /// <summary>
