@@ -497,7 +497,7 @@ namespace VSSHelperWrapper {
 
 			// Scans down from Z: for the first letter with no DOS device defined; if no letter is
 			// free the scan runs below 'A' and never stops.
-			int counter = Convert.ToInt16('Z');
+			int counter = 'Z';
 			while (!IsDriveFree(((char)counter) + ":")) { //Check if drive is available
 				counter--;
 			}
@@ -728,9 +728,7 @@ namespace VSSHelperWrapper {
     private bool UnmapFolderFromDrive(string driveLetter, string volumeName) {
       // DDD_REMOVE_DEFINITION without the exact-match flag removes the most recent definition of
       // the drive letter.
-      bool hasDone =
-      DefineDosDevice(DDD_REMOVE_DEFINITION, driveLetter, volumeName);
-      return hasDone;
+      return DefineDosDevice(DDD_REMOVE_DEFINITION, driveLetter, volumeName);
     }
 
     #endregion

@@ -58,7 +58,7 @@ namespace BackupAgent.VSS
             if (Enabled2003)
             {
                 DiagnosticsService.GetDiagnosticsService().ReportDiagnosticInformation(DiagnosticLevel.WARN, new object[] { "Windows 2003 VSS" }, "Thread name: " + System.Threading.Thread.CurrentThread.Name);
-                helper = new BackupAgent.VssHelperWrappers.Vss2003Wrapper();
+                helper = new Vss2003Wrapper();
             }
             else
             {
@@ -88,7 +88,7 @@ namespace BackupAgent.VSS
             if (!volumes.ContainsKey(volume))
             {
                 // create a new vss copy
-                int hResult = CreateVSSCopy(volume);
+                CreateVSSCopy(volume);
             }
 
             // return it
@@ -161,7 +161,7 @@ namespace BackupAgent.VSS
             int hResult = 0;
             // Keys are collected first because a Hashtable cannot be changed while its keys are
             // being enumerated.
-            System.Collections.ArrayList list = new System.Collections.ArrayList();
+            ArrayList list = new ArrayList();
             foreach (string volume in volumes.Keys)
             {
                 hResult = helper.ReleaseVSSCopy((int)volumeIndices[volume]);
